@@ -9,8 +9,6 @@ using eDocument.Controls;
 using eDocument.Integration.Prefill;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using eDocument.Security.Authentication.Service.Client;
-using eDocument.CustomOperations;
 
 namespace EVVOVEL
 {

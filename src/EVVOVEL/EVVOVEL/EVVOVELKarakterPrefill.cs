@@ -15,6 +15,7 @@ namespace EVVOVEL
 	{
 		public override async Task Trigger(PrefillIntegrationContext context)
 		{
+			document = context;
 			var orgnrInputField = PopulateInputFieldValue();
 
 			var proftaaketkode = PopulateField("prtk");

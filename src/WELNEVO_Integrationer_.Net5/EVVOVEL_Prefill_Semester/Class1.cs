@@ -7,7 +7,6 @@ using eDocument.Controls;
 using System.ComponentModel;
 using System.Drawing.Design;
 using eDocument.Integration.Prefill;
-using eDocument.Compatibility;
 
 namespace EVVOVEL
 {
