@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Configuration;
 using System.Drawing.Design;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -64,7 +65,7 @@ namespace EVVOVEL
             string studentnr = GetInputValue(context);
             if (!string.IsNullOrWhiteSpace(studentnr) && studentnr != "." && studentnr != "..")
             {
-                string ApiUrl = "https://studentgateway.example/student-api/";
+                string ApiUrl = ConfigurationManager.AppSettings["StudentApiUrl"] ?? "https://studentgateway.example/student-api/";
                 string studentnrEscaped = Uri.EscapeDataString(studentnr);
 
                 using (var httpClient = new HttpClient())

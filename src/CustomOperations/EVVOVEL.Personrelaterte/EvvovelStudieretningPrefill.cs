@@ -4,6 +4,7 @@ using System.Drawing.Design;
 using System.Net.Http.Headers;
 using System.Resources;
 using System.ComponentModel;
+using System.Configuration;
 using System.Threading.Tasks;
 using eDocument.Controls;
 using eDocument.Integration.Prefill;
@@ -37,7 +38,7 @@ namespace EVVOVEL
             {
                 client.DefaultRequestHeaders.Add("X-Gravitee-Api-Key", "<API_KEY>");
      
-                var response = await client.GetAsync($"https://api-gateway.example/studie-api/studieretter?person.personlopenummer={Uri.EscapeDataString(personlopenummer)}&fields=*");
+                var response = await client.GetAsync($"{ConfigurationManager.AppSettings["StudieApiUrl"] ?? "https://api-gateway.example/studie-api"}/studieretter?person.personlopenummer={Uri.EscapeDataString(personlopenummer)}&fields=*");
                 response.EnsureSuccessStatusCode();
                 var responseBody = await response.Content.ReadAsStringAsync();
                 dynamic apiValues = JsonConvert.DeserializeObject(responseBody);
@@ -47,7 +48,7 @@ namespace EVVOVEL
                 }
 
                 // henter personer med permisjoner
-                response = await client.GetAsync("https://portal.example/api/permisjoner.json");
+                response = await client.GetAsync(ConfigurationManager.AppSettings["PermisjonerUrl"] ?? "https://portal.example/api/permisjoner.json");
                 response.EnsureSuccessStatusCode();
                 responseBody = await response.Content.ReadAsStringAsync();
                 var personPermisjoner = JsonConvert.DeserializeObject(responseBody) as JArray;

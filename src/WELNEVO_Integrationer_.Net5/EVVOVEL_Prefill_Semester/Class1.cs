@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Net.Http;
 using System.Threading.Tasks;
 using eDocument.Controls;
@@ -58,7 +59,7 @@ namespace EVVOVEL
             using (HttpClient client = new HttpClient())
             {
                 client.DefaultRequestHeaders.Add("X-Gravitee-Api-Key", "<API_KEY>");
-                HttpResponseMessage response = await client.GetAsync("https://gateway.example/fs-bottsa-api/studieretter?person.personlopenummer=" + Uri.EscapeDataString(personlopenummer) + "&fields=*");
+                HttpResponseMessage response = await client.GetAsync((ConfigurationManager.AppSettings["FsApiUrl"] ?? "https://gateway.example/fs-bottsa-api") + "/studieretter?person.personlopenummer=" + Uri.EscapeDataString(personlopenummer) + "&fields=*");
                 response.EnsureSuccessStatusCode();
                 string responseBody = await response.Content.ReadAsStringAsync();
 

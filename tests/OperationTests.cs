@@ -1,0 +1,72 @@
+using System;
+using System.Configuration;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Xunit;
+using static Example.Program;
+
+namespace Tests
+{
+	// The API stand-in, started in this process at the address of this project's App.config.
+	public sealed class ApiFixture : IDisposable
+	{
+		private readonly HttpListener listener = Api.Program.Start(new Uri(ConfigurationManager.AppSettings["StudieApiUrl"]).GetLeftPart(UriPartial.Authority) + "/");
+
+		public void Dispose() => listener.Close();
+	}
+
+	public class OperationTests : IClassFixture<ApiFixture>
+	{
+		[Fact]
+		public async Task Studieretning_lists_the_programmes_and_puts_leave_at_the_quota_as_SPU()
+		{
+			var document = await Run("EVVOVEL Studieretning", "person=1001");
+			Assert.Equal(new[] { "BIO-MA", "KJEM-BA" }, document.Options["Studieretning"].Select(o => o.Value));
+			Assert.Equal(new[] { "2", "2", "SPU" }, new[] { "Permisjon", "Permisjonskvote", "InnenforUtenforKvote" }.Select(n => document.Values[n]));
+		}
+
+		[Fact]
+		public async Task Studieretning_puts_leave_under_the_quota_as_SPI()
+		{
+			var document = await Run("EVVOVEL Studieretning", "person=1002");
+			Assert.Equal(new[] { "1", "4", "SPI" }, new[] { "Permisjon", "Permisjonskvote", "InnenforUtenforKvote" }.Select(n => document.Values[n]));
+		}
+
+		[Fact]
+		public async Task Person_fills_the_five_values_and_the_subjects_Norwegian_names()
+		{
+			var document = await Run("EVVOVEL Personopplysninger", "studentnr=1002");
+			Assert.Equal(new[] { "500102", "05070113579", "Ola", "Hansen", "ola.hansen@student.example" },
+				new[] { "Studentnr", "Fødselsnr", "Fornavn", "Etternavn", "Epost" }.Select(n => document.Values[n]));
+			Assert.Equal(new[] { "Mekanikk", "Matematikk 1" }, document.Options["Emne"].Select(o => o.Key));
+		}
+
+		[Fact]
+		public async Task Person_fails_for_an_unknown_person()
+		{
+			await Assert.ThrowsAsync<HttpRequestException>(() => Run("EVVOVEL Personopplysninger", "studentnr=4040"));
+		}
+
+		[Fact]
+		public async Task Semester_fills_year_and_semester_of_the_matching_programme_only()
+		{
+			var document = await Run("EVVOVEL Semester", "Personløpenummer=1001", "Studieretning=KJEM-BA");
+			Assert.Equal("2021", document.Values["År"]);
+			Assert.Equal("HØST", document.Values["Semester"]);
+		}
+
+		[Theory]
+		[InlineData("EVVOVEL Studieretning", "person= ")]
+		[InlineData("EVVOVEL Personopplysninger", "studentnr=")]
+		[InlineData("EVVOVEL Semester", "Personløpenummer=1001", "Studieretning=")]
+		[InlineData("EVVOVEL Semester", "Personløpenummer= ", "Studieretning=BIO-MA")]
+		public async Task An_empty_input_leaves_the_document_as_it_was(string operation, params string[] elements)
+		{
+			var document = await Run(operation, elements);
+			Assert.Empty(document.Options);
+			Assert.All(document.Values.Skip(elements.Length), element => Assert.Equal("", element.Value));
+		}
+	}
+}
