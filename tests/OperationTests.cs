@@ -68,5 +68,48 @@ namespace Tests
 			Assert.Empty(document.Options);
 			Assert.All(document.Values.Skip(elements.Length), element => Assert.Equal("", element.Value));
 		}
+
+		// sldn is a Unix time in milliseconds (2031).
+		private static Task<eDocument.Controls.PrefillIntegrationContext> Karakter(string orgnr, string emnkd) =>
+			Run("EVVOVEL karakter", "orgnr=" + orgnr, "sldn=1924992000000", "emnkd=" + emnkd, "bstat=B", "erorOutput=");
+
+		[Fact]
+		public async Task Karakter_leaves_a_running_course_and_subject_without_errors()
+		{
+			var document = await Karakter("910001", "BIO101");
+			Assert.Equal("", document.Values["erorOutput"]);
+			Assert.Equal("B", document.Values["bstat"]);
+		}
+
+		[Theory]
+		[InlineData("910002", "KJE100", "\n2024-06-30 er tidligere enn dagens dato")]
+		[InlineData("910001", "GEO200", "\n2019-12-31 er tidligere enn dagens dato for emnet GEO200")]
+		public async Task Karakter_reports_an_ended_course_or_subject(string orgnr, string emnkd, string line)
+		{
+			var document = await Karakter(orgnr, emnkd);
+			Assert.Equal("Feil med utveksling av json data med api:" + line, document.Values["erorOutput"]);
+		}
+
+		[Fact]
+		public async Task Karakter_sets_bstat_to_minus_one_for_an_unknown_orgnr()
+		{
+			var document = await Karakter("999999", "BIO101");
+			Assert.Equal("-1", document.Values["bstat"]);
+			Assert.StartsWith("Feil med tilknytning til EVVOVEL rest API", document.Values["erorOutput"]);
+		}
+
+		[Fact]
+		public async Task Karakter_reports_an_unknown_subject()
+		{
+			var document = await Karakter("910001", "XYZ999");
+			Assert.Equal("Feil med utveksling av json data med api:\n feil med tilknytning til api /Rest/Emner", document.Values["erorOutput"]);
+		}
+
+		[Fact]
+		public async Task Karakter_with_an_empty_orgnr_changes_nothing()
+		{
+			var document = await Karakter("", "BIO101");
+			Assert.Equal(new[] { "", "B", "" }, new[] { "orgnr", "bstat", "erorOutput" }.Select(n => document.Values[n]));
+		}
 	}
 }

@@ -1,4 +1,5 @@
-// Stand-in for EVVOVEL's remote APIs (the FS student API behind its gateway, the portal's leave list): a small
+// Stand-in for EVVOVEL's remote APIs (the FS student API behind its gateway, the portal's leave list, the study-admin
+// REST service): a small
 // HttpListener server that computes each answer from its own data file (data.json) and the request. Not the real services.
 using System;
 using System.IO;
@@ -51,7 +52,7 @@ namespace Api
 			// Empty path segments are ignored, as in student-api//personer/...
 			var path = string.Join("/", request.Url.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString));
 			var query = request.QueryString;
-			if (request.Headers["X-Gravitee-Api-Key"] == null)
+			if (request.Headers[path.Contains("Rest/") ? "ApiKey" : "X-Gravitee-Api-Key"] == null)
 				return (401, null);
 			Match match;
 			if (Regex.IsMatch(path, "(studie-api|fs-bottsa-api)/studieretter$"))
@@ -70,6 +71,16 @@ namespace Api
 			}
 			if ((match = Regex.Match(path, "student-api/emner/([^/]+)$")).Success)
 				return Found(data["emner"].FirstOrDefault(e => (string)e["kode"] == match.Groups[1].Value));
+			if (path.EndsWith("Rest/Kurs"))
+			{
+				var kurs = data["kurs"].Where(k => (string)k["orgnr"] == query["orgnr"]).ToList();
+				return Found(kurs.Count == 0 ? null : new JObject { ["resultat"] = kurs.Count == 1 ? kurs[0] : new JArray(kurs) });
+			}
+			if (path.EndsWith("Rest/Emner"))
+			{
+				var emne = data["restEmner"].FirstOrDefault(e => (string)e["Emnekatalogkode"] == query["key"]);
+				return Found(emne == null ? null : new JObject { ["resultat"] = emne });
+			}
 			return (404, null);
 		}
 

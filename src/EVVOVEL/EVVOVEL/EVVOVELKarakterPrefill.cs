@@ -1,6 +1,7 @@
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Net.Http;
 using Newtonsoft.Json;
 using System.Threading.Tasks;
@@ -57,7 +58,7 @@ namespace EVVOVEL
 			else
 			{
 				var httpClientHandlerGet = new HttpClientHandler();
-				const string rootUri = "https://studieadmin.example/Rest/Kurs";
+				string rootUri = ConfigurationManager.AppSettings["KursApiUrl"] ?? "https://studieadmin.example/Rest/Kurs";
 
 				var httpClientGet = new HttpClient(httpClientHandlerGet) { BaseAddress = new Uri(rootUri) };
 				httpClientGet.DefaultRequestHeaders.Add("ApiKey", "YOUR_API_KEY");
@@ -101,8 +102,6 @@ namespace EVVOVEL
 								var nedgradTekst = item["NedgraderingsKode_tekst"];
 								intSlettingsdato = item["Slettingsdato"].ToString();
                                 intSluttDato = item["Slutt_dato"].ToString();
-
-                                date = UnixTimeStampToDateTime(Double.Parse(intSluttDato));
 							}
 						}
 						else
@@ -121,8 +120,6 @@ namespace EVVOVEL
 							var nedgradTekst = item["NedgraderingsKode_tekst"];
 							intSlettingsdato = item["Slettingsdato"].ToString();
 							intSluttDato = item["Slutt_dato"].ToString();
-
-                            date = UnixTimeStampToDateTime(Double.Parse(intSluttDato));
                         }
 					}
 					catch (Exception j)
@@ -163,7 +160,7 @@ namespace EVVOVEL
 				}
 
 				var httpClientHandlerGetEmne = new HttpClientHandler();
-				const string rootUriEmne = "https://studieadmin.example/Rest/Emner";
+				string rootUriEmne = ConfigurationManager.AppSettings["EmneApiUrl"] ?? "https://studieadmin.example/Rest/Emner";
 				var httpClientGetEmne = new HttpClient(httpClientHandlerGetEmne) { BaseAddress = new Uri(rootUriEmne) };
 				httpClientGetEmne.DefaultRequestHeaders.Add("ApiKey", "YOUR_API_KEY");
 
