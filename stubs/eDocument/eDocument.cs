@@ -89,7 +89,7 @@ namespace eDocument.Controls
 		}
 
 		private IEnumerable<IInput> ElementsOf(TOutput output) =>
-			OutputFields.Where(f => Equals(f.OutputValue, output) && f.Element != null).Select(f => f.Element);
+			OutputFields.Where(f => Equals(f.OutputValue, output)).Select(f => f.Element);
 
 		// The document's value of an element; null where the document has no such element.
 		internal static string ValueOf(IInput element, PrefillIntegrationContext context) =>
