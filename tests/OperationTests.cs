@@ -70,30 +70,49 @@ namespace Tests
 		}
 
 		// sldn is a Unix time in milliseconds (2031).
-		private static Task<eDocument.Controls.PrefillIntegrationContext> Karakter(string orgnr, string emnkd) =>
-			Run("EVVOVEL karakter", "orgnr=" + orgnr, "sldn=1924992000000", "emnkd=" + emnkd, "bstat=B", "erorOutput=");
+		private static Task<eDocument.Controls.PrefillIntegrationContext> Karakter(string orgnr, string sldn = "1924992000000") =>
+			Run("EVVOVEL karakter", "orgnr=" + orgnr, "sldn=" + sldn, "bstat=B", "erorOutput=");
 
 		[Fact]
-		public async Task Karakter_leaves_a_running_course_and_subject_without_errors()
+		public async Task Karakter_fills_the_course_and_leaves_a_running_course_and_subject_without_errors()
 		{
-			var document = await Karakter("910001", "BIO101");
+			var document = await Karakter("910001");
 			Assert.Equal("", document.Values["erorOutput"]);
-			Assert.Equal("B", document.Values["bstat"]);
+			Assert.Equal(new[] { "BIO101-1", "BIO101", "B", "B", "100" }, new[] { "prtk", "emnkd", "bstat", "krr", "vrdp" }.Select(n => document.Values[n]));
 		}
 
 		[Theory]
-		[InlineData("910002", "KJE100", "\n2024-06-30 er tidligere enn dagens dato")]
-		[InlineData("910001", "GEO200", "\n2019-12-31 er tidligere enn dagens dato for emnet GEO200")]
-		public async Task Karakter_reports_an_ended_course_or_subject(string orgnr, string emnkd, string line)
+		[InlineData("910002", "\n2024-06-30 er tidligere enn dagens dato")]
+		[InlineData("910004", "\n2019-12-31 er tidligere enn dagens dato for emnet GEO200")]
+		public async Task Karakter_reports_an_ended_course_or_subject(string orgnr, string line)
 		{
-			var document = await Karakter(orgnr, emnkd);
+			var document = await Karakter(orgnr);
 			Assert.Equal("Feil med utveksling av json data med api:" + line, document.Values["erorOutput"]);
+		}
+
+		// An empty end date in the form; a course without dates: no date to compare.
+		[Theory]
+		[InlineData("910001", "", "")]
+		[InlineData("910006", "1924992000000", "Feil med utveksling av json data med api:")]
+		public async Task Karakter_compares_only_the_dates_it_has(string orgnr, string sldn, string errors)
+		{
+			var document = await Karakter(orgnr, sldn);
+			Assert.Equal(errors, document.Values["erorOutput"]);
+		}
+
+		[Fact]
+		public async Task Karakter_clears_the_errors_of_the_previous_lookup()
+		{
+			var document = await Karakter("910002");
+			document.Values["orgnr"] = "910001";
+			await new EVVOVEL.EvvovelKarakterPrefill { InputField = new eDocument.Controls.Input("orgnr") }.Trigger(document);
+			Assert.Equal("", document.Values["erorOutput"]);
 		}
 
 		[Fact]
 		public async Task Karakter_sets_bstat_to_minus_one_for_an_unknown_orgnr()
 		{
-			var document = await Karakter("999999", "BIO101");
+			var document = await Karakter("999999");
 			Assert.Equal("-1", document.Values["bstat"]);
 			Assert.StartsWith("Feil med tilknytning til EVVOVEL rest API", document.Values["erorOutput"]);
 		}
@@ -101,14 +120,14 @@ namespace Tests
 		[Fact]
 		public async Task Karakter_reports_an_unknown_subject()
 		{
-			var document = await Karakter("910001", "XYZ999");
+			var document = await Karakter("910005");
 			Assert.Equal("Feil med utveksling av json data med api:\n feil med tilknytning til api /Rest/Emner", document.Values["erorOutput"]);
 		}
 
 		[Fact]
 		public async Task Karakter_with_an_empty_orgnr_changes_nothing()
 		{
-			var document = await Karakter("", "BIO101");
+			var document = await Karakter("");
 			Assert.Equal(new[] { "", "B", "" }, new[] { "orgnr", "bstat", "erorOutput" }.Select(n => document.Values[n]));
 		}
 	}

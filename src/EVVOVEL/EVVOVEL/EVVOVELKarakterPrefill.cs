@@ -40,7 +40,7 @@ namespace EVVOVEL
 			if (slettingsdato.Value != null)
 				intSlettingsdato = slettingsdato.Value;
 
-            var date = UnixTimeStampToDateTime(Double.Parse(intSluttDato));
+            var date = string.IsNullOrEmpty(intSluttDato) ? DateTime.MaxValue : UnixTimeStampToDateTime(Double.Parse(intSluttDato));
 
             Boolean ok = true;
 
@@ -48,6 +48,7 @@ namespace EVVOVEL
 
 			haveErrors = false;
 			lastErrorMessage = "";
+			erorOutput.Value = "";
 
 			var orgnr = orgnrInputField?.Value?.ToString();
 
@@ -89,17 +90,17 @@ namespace EVVOVEL
 							foreach (var jToken in list)
 							{
 								var item = (JObject)jToken;
-								var proftCode = item["Emnekode"];
-								var emneCode = item["Emnekatalogkode"];
-								var ekskomm = item["Ekskommentar"];
-								var bestaat = item["BestaattypeKode"];
-								var fravaerforkl = item["FravarforklaringKode"];
-								var karaktkode = item["KarakterKode"];
-								var vurdeirngProsent = item["VurderingsProsent"];
-								var prosentprsent = item["Prosent"];
-								var modurkode = item["ModuleringsKode"];
-								var nedgradKode = item["NedgraderingsKode"];
-								var nedgradTekst = item["NedgraderingsKode_tekst"];
+								proftaaketkode.Value = item["Emnekode"]?.ToString();
+								emnekod.Value = item["Emnekatalogkode"]?.ToString();
+								ekskommentar.Value = item["Ekskommentar"]?.ToString();
+								bestaattype.Value = item["BestaattypeKode"]?.ToString();
+								fravaerforklaring.Value = item["FravarforklaringKode"]?.ToString();
+								karakter.Value = item["KarakterKode"]?.ToString();
+								vurdprosent.Value = item["VurderingsProsent"]?.ToString();
+								prosent.Value = item["Prosent"]?.ToString();
+								modkode.Value = item["ModuleringsKode"]?.ToString();
+								nedgradkode.Value = item["NedgraderingsKode"]?.ToString();
+								nedgradtekst.Value = item["NedgraderingsKode_tekst"]?.ToString();
 								intSlettingsdato = item["Slettingsdato"].ToString();
                                 intSluttDato = item["Slutt_dato"].ToString();
 							}
@@ -107,17 +108,17 @@ namespace EVVOVEL
 						else
 						{
 							var item = (JObject) json["resultat"];
-							var proftCode = item["Emnekode"];
-							var emneCode = item["Emnekatalogkode"];
-							var ekskomm = item["Ekskommentar"];
-							var bestaat = item["BestaattypeKode"];
-							var fravaerforkl = item["FravarforklaringKode"];
-							var karaktkode = item["KarakterKode"];
-							var vurdeirngProsent = item["VurderingsProsent"];
-							var prosentprsent = item["Prosent"];
-							var modurkode = item["ModuleringsKode"];
-							var nedgradKode = item["NedgraderingsKode"];
-							var nedgradTekst = item["NedgraderingsKode_tekst"];
+							proftaaketkode.Value = item["Emnekode"]?.ToString();
+							emnekod.Value = item["Emnekatalogkode"]?.ToString();
+							ekskommentar.Value = item["Ekskommentar"]?.ToString();
+							bestaattype.Value = item["BestaattypeKode"]?.ToString();
+							fravaerforklaring.Value = item["FravarforklaringKode"]?.ToString();
+							karakter.Value = item["KarakterKode"]?.ToString();
+							vurdprosent.Value = item["VurderingsProsent"]?.ToString();
+							prosent.Value = item["Prosent"]?.ToString();
+							modkode.Value = item["ModuleringsKode"]?.ToString();
+							nedgradkode.Value = item["NedgraderingsKode"]?.ToString();
+							nedgradtekst.Value = item["NedgraderingsKode_tekst"]?.ToString();
 							intSlettingsdato = item["Slettingsdato"].ToString();
 							intSluttDato = item["Slutt_dato"].ToString();
                         }
@@ -129,7 +130,7 @@ namespace EVVOVEL
 					}
 
 
-					date = DateTime.Parse(intSluttDato);
+					date = DateTime.TryParse(intSluttDato, out var sluttDate) ? sluttDate : DateTime.MaxValue;
 					DateTime dt;
 					dt = DateTime.Now;
 					if (date < dt)
@@ -144,7 +145,7 @@ namespace EVVOVEL
 						}
 						erorOutput.Value += "\n" + intSluttDato.ToString() + " er tidligere enn dagens dato";
 					}
-					date = DateTime.Parse(intSlettingsdato);
+					date = DateTime.TryParse(intSlettingsdato, out var slettDate) ? slettDate : DateTime.MaxValue;
 					if (date < dt)
 					{
 						ok = false;
@@ -225,7 +226,7 @@ namespace EVVOVEL
 
 					DateTime dt;
 					dt = DateTime.Now;
-					date = DateTime.Parse(intSluttDato);
+					date = DateTime.TryParse(intSluttDato, out var sluttDate) ? sluttDate : DateTime.MaxValue;
 					if (date < dt)
 					{
 						ok = false;
