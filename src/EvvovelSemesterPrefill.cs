@@ -12,7 +12,7 @@ using eDocument.Integration.Prefill;
 namespace EVVOVEL
 {
     [Serializable]
-    [CustomFieldAttribute("EVVOVEL Semester", typeof(EvvovelSemesterPrefill.EvvovelPersonPrefillPropertyGridObject))]
+    [CustomFieldAttribute("EVVOVEL Semester", typeof(EvvovelSemesterPrefill.EvvovelSemesterPrefillPropertyGridObject))]
 	public class EvvovelSemesterPrefill : MultipleInputPrefillIntegrationBase<EvvovelSemesterPrefill.InputValues, EvvovelSemesterPrefill.OutputValues>
 	{
 		public enum InputValues
@@ -27,7 +27,7 @@ namespace EVVOVEL
             Semester
 		}
 
-        public sealed class EvvovelPersonPrefillPropertyGridObject : PropertyGridObjectBase<EvvovelSemesterPrefill>
+        public sealed class EvvovelSemesterPrefillPropertyGridObject : PropertyGridObjectBase<EvvovelSemesterPrefill>
         {
             [Category("Preutfylling")]
             [Description("Feltet som utløser preutfylling av data (i.e. oppslagsfeltet).")]

@@ -15,7 +15,7 @@ namespace EVVOVEL
 {
     #region prefill
     // to be able to copy paste preudfylling operations to different eDocument servers, we need to refer to the CustomFiledAttribute by name, instead of using a generated id
-    [CustomFieldAttribute("EVVOVEL Studieretning", typeof(EvvovelPersonPrefillPropertyGridObject))]
+    [CustomFieldAttribute("EVVOVEL Studieretning", typeof(EvvovelStudieretningPrefillPropertyGridObject))]
     [Serializable]
     public class EvvovelStudieretningPrefill : SingleInputPrefillIntegrationBase<EvvovelStudieretningPrefill.OutputValues>
     {
@@ -86,7 +86,7 @@ namespace EVVOVEL
 
 
 
-        public sealed class EvvovelPersonPrefillPropertyGridObject : PropertyGridObjectBase<EvvovelStudieretningPrefill>
+        public sealed class EvvovelStudieretningPrefillPropertyGridObject : PropertyGridObjectBase<EvvovelStudieretningPrefill>
         {
             [Category("Preutfylling")]
             [Description("Feltet som utløser preutfylling av data (i.e. oppslagsfeltet).")]
