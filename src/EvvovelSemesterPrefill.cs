@@ -43,8 +43,8 @@ namespace EVVOVEL
             [Editor(typeof(OutputFieldEditor<OutputValues>), typeof(UITypeEditor))]
             public List<PrefillIntegrationOutputField<OutputValues>> OutputFields
             {
-                get { return ((PrefillIntegrationBase<OutputValues>)PrefillIntegration).OutputFields; }
-                set { ((PrefillIntegrationBase<OutputValues>)PrefillIntegration).OutputFields = value; }
+                get { return PrefillIntegration.OutputFields; }
+                set { PrefillIntegration.OutputFields = value; }
             }
         }
 
@@ -63,7 +63,7 @@ namespace EVVOVEL
                 response.EnsureSuccessStatusCode();
                 string responseBody = await response.Content.ReadAsStringAsync();
 
-                dynamic apiValues = Newtonsoft.Json.JsonConvert.DeserializeObject(responseBody);
+                dynamic apiValues = JsonConvert.DeserializeObject(responseBody);
 
                 // Only pick studierettigheter for correct study field
                 foreach (var item in apiValues.items)
