@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using System.Net.Http;
-using Microsoft.Win32.SafeHandles;
 using eDocument.Controls;
 
 namespace EVVOVEL {

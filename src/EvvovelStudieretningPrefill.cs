@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing.Design;
-using System.Net.Http.Headers;
-using System.Resources;
 using System.ComponentModel;
 using System.Configuration;
 using System.Threading.Tasks;
