@@ -95,23 +95,23 @@ namespace EVVOVEL
                         foreach (var item in dataFromResponse.items)
                         {
                             var url = item.vurderingsenhet.vurderingskombinasjon.emne.href.ToString();
-                            using (var httpClientResults = new HttpClient())
+                            using (var httpClientEmne = new HttpClient())
                             {
-                                httpClientResults.DefaultRequestHeaders.Add("X-Gravitee-Api-Key", "YOUR_API_KEY");
+                                httpClientEmne.DefaultRequestHeaders.Add("X-Gravitee-Api-Key", "YOUR_API_KEY");
 
-                                var responseResults = await httpClientResults.GetAsync(url);
-                                responseResults.EnsureSuccessStatusCode();
-                                string resultsReadstring = await responseResults.Content.ReadAsStringAsync();
-                                dynamic resultata = JsonConvert.DeserializeObject(resultsReadstring);
-                                string tmp = string.Empty;
-                                foreach (var nameItem in resultata.navn)
+                                var responseEmne = await httpClientEmne.GetAsync(url);
+                                responseEmne.EnsureSuccessStatusCode();
+                                string readstringEmne = await responseEmne.Content.ReadAsStringAsync();
+                                dynamic emne = JsonConvert.DeserializeObject(readstringEmne);
+                                string emnenavn = string.Empty;
+                                foreach (var nameItem in emne.navn)
                                 {
                                     if (nameItem.lang == "nb")
                                     {
-                                        tmp = nameItem.value.ToString();
+                                        emnenavn = nameItem.value.ToString();
                                     }
                                 }
-                                AddOutputOption(OutputValues.Emne, tmp, item.ToString(), context);
+                                AddOutputOption(OutputValues.Emne, emnenavn, item.ToString(), context);
                             }
                         }
                     }
