@@ -143,7 +143,7 @@ namespace EVVOVEL
 							lastErrorMessage = "Feil med utveksling av json data med api:";
 
 						}
-						erorOutput.Value += "\n" + intSluttDato.ToString() + " er tidligere enn dagens dato";
+						erorOutput.Value += "\n" + intSluttDato + " er tidligere enn dagens dato";
 					}
 					date = DateTime.TryParse(intSlettingsdato, out var slettDate) ? slettDate : DateTime.MaxValue;
 					if (date < dt)
@@ -236,7 +236,7 @@ namespace EVVOVEL
 							haveErrors = true;
 							lastErrorMessage = "Feil med utveksling av json data med api:";
 						}
-						erorOutput.Value += "\n" + intSluttDato.ToString() + " er tidligere enn dagens dato for emnet " + emnekod.Value;
+						erorOutput.Value += "\n" + intSluttDato + " er tidligere enn dagens dato for emnet " + emnekod.Value;
 					}
 				}
 				Output(bestaattype, emnekod, proftaaketkode, ekskommentar, textOutput.Text);
